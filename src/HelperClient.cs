@@ -6,6 +6,8 @@ using System.Text;
 
 namespace RDCM
 {
+    public enum HelperState { Running, Stopped, NotInstalled }
+
     // سمت کاربر عادی: ارتباط با سرویس کمکی از طریق لوله‌ی نام‌دار
     public static class HelperClient
     {

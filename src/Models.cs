@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace RDCM
 {
     /// <summary>
@@ -7,6 +9,17 @@ namespace RDCM
     {
         public string Name = "";
         public string ConfigString = "";
+    }
+
+    /// <summary>
+    /// Everything the program keeps between runs; Storage reads and writes it as providers.txt.
+    /// </summary>
+    public class AppData
+    {
+        public string Theme = "dark";
+        public string Active = "";
+        public string ExePath = "";
+        public List<Provider> Providers = new List<Provider>();
     }
 
     public class ServerConfig
