@@ -14,10 +14,15 @@ namespace RDCM.Tests
             public void End() { OnStop(); }
         }
 
+        /// <summary>
+        /// Mono's pipes drop a connection that comes while the service is between two pipe
+        /// instances, where Windows makes the client wait, so a dropped call is made again.
+        /// </summary>
         static string Call(string request)
         {
-            string reply, error;
-            Assert.True(HelperClient.Call(request, 3000, out reply, out error), error);
+            string reply = null, error = null;
+            for (int i = 0; i < 5 && !HelperClient.Call(request, 3000, out reply, out error); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(reply != null, error);
             return reply;
         }
 
