@@ -33,11 +33,10 @@ namespace RDCM {
       StringBuilder sb = new StringBuilder();
       sb.Append(Clean(d.Theme)).Append('\t').Append(Clean(d.Active)).Append('\t').Append(Clean(d.ExePath)).Append("\r\n");
       foreach (Provider p in d.Providers) sb.Append(Clean(p.Name)).Append('\t').Append(Clean(p.ConfigString)).Append("\r\n");
-      try { File.WriteAllText(Path.Combine(ExeDir, FileName), sb.ToString(), new UTF8Encoding(false)); }
-      catch (Exception ex) {
-        Diag.Error("save", ex);
-        try { Directory.CreateDirectory(AppDir()); File.WriteAllText(Path.Combine(AppDir(), FileName), sb.ToString(), new UTF8Encoding(false)); }
-        catch (Exception ex2) { Diag.Error("save to ApplicationData", ex2); }
+      // The first folder that can be written wins.
+      foreach (string dir in new string[] { ExeDir, AppDir() }) {
+        try { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, FileName), sb.ToString(), new UTF8Encoding(false)); return; }
+        catch (Exception ex) { Diag.Error("save to " + dir, ex); }
       }
     }
     /// <summary>
