@@ -524,6 +524,7 @@ namespace RDCM
 
         private void EditClick()
         {
+            if (busy) return;
             Provider p = GetSelected();
             if (p == null) return;
             string oldName = p.Name;
