@@ -103,7 +103,7 @@ namespace RDCM {
         if (restart && exe == null) msg += " فایل rustdesk.exe پیدا نشد؛ برنامه را دستی باز کنید.";
         else if (!restart && wasRunning) msg += " RustDesk در حال اجراست؛ برای دیدن تغییرات آن را ببندید و دوباره باز کنید.";
         return new ApplyResult(true, msg);
-      } catch (Exception ex) { Diag.Error("Apply", ex); return new ApplyResult(false, "خطا در اعمال کانفیگ: " + ex.Message); }
+      } catch (Exception ex) { Diag.Error("Apply", ex); StartRustDesk(exe, restart); return new ApplyResult(false, "خطا در اعمال کانفیگ: " + ex.Message); }
     }
     static void StartRustDesk(string exe, bool restart) {
       if (!restart || exe == null) return;
@@ -114,19 +114,21 @@ namespace RDCM {
     public static void SystemApply(ServerConfig cfg, bool restart) {
       ServiceController sc = null; bool running = false;
       try { sc = new ServiceController(ServiceName); running = sc.Status != ServiceControllerStatus.Stopped; }
-      catch (InvalidOperationException) { sc = null; }
-      if (sc != null && running && restart) {
-        // A failed stop is logged and the file is still written.
-        try { sc.Stop(); sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(25)); }
-        catch (Exception ex) { Diag.Error("stop service", ex); }
-      }
-      if (restart) KillAll();
-      WriteToml(ServiceDir(), cfg);
-      if (sc != null && running && restart) {
-        sc.Refresh();
-        // Starts only a service that was running before and is stopped now. A failed start reaches
-        // Apply's catch.
-        if (sc.Status == ServiceControllerStatus.Stopped) { sc.Start(); sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(25)); }
+      catch (InvalidOperationException) { sc.Dispose(); sc = null; }
+      using (sc) {
+        if (sc != null && running && restart) {
+          // A failed stop is logged and the file is still written.
+          try { sc.Stop(); sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(25)); }
+          catch (Exception ex) { Diag.Error("stop service", ex); }
+        }
+        if (restart) KillAll();
+        WriteToml(ServiceDir(), cfg);
+        if (sc != null && running && restart) {
+          sc.Refresh();
+          // Starts only a service that was running before and is stopped now. A failed start reaches
+          // Apply's catch.
+          if (sc.Status == ServiceControllerStatus.Stopped) { sc.Start(); sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(25)); }
+        }
       }
     }
     static void KillAll() {
