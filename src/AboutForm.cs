@@ -88,20 +88,20 @@ namespace RDCM
 
             int valueX = padH;
             // Phone and email are left-to-right; only the designer name uses right-to-left layout.
-            Control v1 = Value("000-00000", false);
-            v1.SetBounds(valueX, firstRow, valueW, D(30)); card.Controls.Add(v1);
-            var link1 = new TLink();
-            link1.Text = "https://www.company.example/";
-            link1.Url = "https://www.company.example/";
-            link1.SetBounds(valueX, firstRow + rowH, valueW, D(30));
-            card.Controls.Add(link1);
-            Control v3 = Value("سارا نمونه", true);
-            v3.SetBounds(valueX, firstRow + 2 * rowH, valueW, D(30)); card.Controls.Add(v3);
-            var link2 = new TLink();
-            link2.Text = "designer@mail.example";
-            link2.Url = "mailto:designer@mail.example";
-            link2.SetBounds(valueX, firstRow + 3 * rowH, valueW, D(30));
-            card.Controls.Add(link2);
+            Control phone = Value("000-00000", false);
+            phone.SetBounds(valueX, firstRow, valueW, D(30)); card.Controls.Add(phone);
+            var website = new TLink();
+            website.Text = "https://www.company.example/";
+            website.Url = "https://www.company.example/";
+            website.SetBounds(valueX, firstRow + rowH, valueW, D(30));
+            card.Controls.Add(website);
+            Control designer = Value("سارا نمونه", true);
+            designer.SetBounds(valueX, firstRow + 2 * rowH, valueW, D(30)); card.Controls.Add(designer);
+            var email = new TLink();
+            email.Text = "designer@mail.example";
+            email.Url = "mailto:designer@mail.example";
+            email.SetBounds(valueX, firstRow + 3 * rowH, valueW, D(30));
+            card.Controls.Add(email);
 
             var btnOk = new FlatButton();
             btnOk.Text = "بستن";

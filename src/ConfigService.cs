@@ -142,11 +142,11 @@ namespace RDCM {
       if (File.Exists(path) && !File.Exists(path + ".bak")) File.Copy(path, path + ".bak");
       // Adds the default port only when the host has no colon. "example.com" becomes
       // "example.com:21116", but "[::1]" stays as it is.
-      string host2 = cfg.Host.Contains(":") ? cfg.Host : cfg.Host + ":21116";
+      string hostPort = cfg.Host.Contains(":") ? cfg.Host : cfg.Host + ":21116";
       // An empty relay falls back to the host.
       string relay = cfg.Relay.Length == 0 ? cfg.Host : cfg.Relay;
       StringBuilder sb = new StringBuilder();
-      sb.Append("rendezvous_server = '").Append(host2).Append("'\r\n");
+      sb.Append("rendezvous_server = '").Append(hostPort).Append("'\r\n");
       sb.Append("nat_type = 1\r\n");
       sb.Append("serial = 0\r\n\r\n");
       sb.Append("[options]\r\n");

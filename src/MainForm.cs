@@ -250,9 +250,9 @@ namespace RDCM
 
             // The header text is right-aligned for the RTL interface, so the title starts after a
             // reserved strip on the left that holds the buttons.
-            int rightW = D(350);
-            lblTitle.SetBounds(m + rightW, D(14), cw - 2 * m - rightW, D(40));
-            lblSub.SetBounds(m + rightW, D(54), cw - 2 * m - rightW, D(24));
+            int buttonsW = D(350);
+            lblTitle.SetBounds(m + buttonsW, D(14), cw - 2 * m - buttonsW, D(40));
+            lblSub.SetBounds(m + buttonsW, D(54), cw - 2 * m - buttonsW, D(24));
             btnAbout.SetBounds(m, D(22), D(72), D(32));
             btnHelp.SetBounds(m + D(80), D(22), D(72), D(32));
             btnThemeDark.SetBounds(m + D(172), D(22), D(62), D(32));
@@ -318,12 +318,12 @@ namespace RDCM
             inRelay.SetBounds(col2, D(72), half, D(38));
 
             // key is long → give it the wider (right) cell; API next to it
-            int small = (int)((fw - gap) * 0.58);
-            int big = (fw - gap) - small;
-            dKeyL.SetBounds(w - p - small, D(122), small, D(20));
-            inKey.SetBounds(w - p - small, D(144), small, D(38));
-            dApiL.SetBounds(p, D(122), big, D(20));
-            inApi.SetBounds(p, D(144), big, D(38));
+            int keyW = (int)((fw - gap) * 0.58);
+            int apiW = fw - gap - keyW;
+            dKeyL.SetBounds(w - p - keyW, D(122), keyW, D(20));
+            inKey.SetBounds(w - p - keyW, D(144), keyW, D(38));
+            dApiL.SetBounds(p, D(122), apiW, D(20));
+            inApi.SetBounds(p, D(144), apiW, D(38));
 
             // The buttons are chained right to left from Apply, each placed relative to the left
             // edge of the previous one.
