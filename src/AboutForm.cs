@@ -59,7 +59,7 @@ namespace RDCM
             ver.SetBounds(D(16), D(42), w - D(32), D(22));
             card.Controls.Add(ver);
 
-            var sep = new System.Windows.Forms.Panel();
+            var sep = new Panel();
             sep.BackColor = Theme.Line;
             sep.SetBounds(D(20), D(76), w - D(40), 1);
             card.Controls.Add(sep);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -14,17 +15,17 @@ namespace RDCM
         DarkInput inName, inConfig;
         TLabel lblPreview;
         FlatButton btnOk, btnCancel, btnPaste, btnClear;
-        System.Collections.Generic.HashSet<string> taken;
+        HashSet<string> taken;
 
         public string ProviderName = string.Empty;
         public string ConfigString = string.Empty;
 
         public AddProviderForm(string name, string config, bool edit,
-            System.Collections.Generic.HashSet<string> takenNames)
+            HashSet<string> takenNames)
         {
             // A null set means no names are reserved. When editing, the caller decides whether the
             // current name is excluded from this set.
-            taken = takenNames ?? new System.Collections.Generic.HashSet<string>();
+            taken = takenNames ?? new HashSet<string>();
             Text = edit ? "ویرایش ارائه‌دهنده" : "افزودن ارائه‌دهنده";
             Font = Theme.F(9.5f);
             BackColor = Theme.Bg;

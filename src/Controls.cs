@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 namespace RDCM {
   public class DarkForm : Form {
-    public DarkForm() { }
     protected override void OnHandleCreated(EventArgs e) {
       base.OnHandleCreated(e);
       // Called only after the handle exists, because the title bar change needs the window handle.
@@ -115,7 +114,7 @@ namespace RDCM {
       }
       // Disabled takes priority over pressed, and pressed over hover.
       if (!Enabled) { bg = Mix(bg, Theme.Card, 0.6f); fg = Mix(fg, Theme.Card, 0.55f); }
-      else if (down) bg = Mix(bg, Theme.Dark ? Color.Black : Color.Black, 0.2f);
+      else if (down) bg = Mix(bg, Color.Black, 0.2f);
       else if (hover) bg = Mix(bg, Theme.Dark ? Color.White : Color.Black, Theme.Dark ? 0.10f : 0.06f);
       e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
       Rectangle r = new Rectangle(0, 0, Width - 1, Height - 1);
@@ -250,7 +249,7 @@ namespace RDCM {
       // 100x50, starting at y = 25.
       float scale = Math.Min((float)Width / img.Width, (float)Height / img.Height);
       int w = (int)(img.Width * scale), h = (int)(img.Height * scale);
-      e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+      e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
       e.Graphics.DrawImage(img, (Width - w) / 2, (Height - h) / 2, w, h);
     }
   }

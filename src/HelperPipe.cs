@@ -67,7 +67,7 @@ namespace RDCM
                 stream.Dispose();
                 throw;
             }
-            System.Threading.ThreadPool.QueueUserWorkItem(delegate
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 HandleConnection(stream, handler);
             });

@@ -88,7 +88,7 @@ namespace RDCM
             UpdateThemeButtons();
             // Emptied here because the service lookup can be slow; OnFirstShown fills it after the
             // window appears.
-            lblHelper.Text = ""; // filled in after the window is shown (service lookup can be slow)
+            lblHelper.Text = "";
 
             Shown += (a, b) => OnFirstShown();
             Diag.Log("ctor done");
@@ -270,7 +270,7 @@ namespace RDCM
             int listW = D(300);
             listCard.SetBounds(cw - m - listW, top, listW, bodyH);
             // The left area takes what remains beside the list card, less a D(16) gutter.
-            leftArea.SetBounds(m, top, (cw - 2 * m - listW - D(16)), bodyH);
+            leftArea.SetBounds(m, top, cw - 2 * m - listW - D(16), bodyH);
 
             lblListTitle.SetBounds(listCard.Width - D(16) - D(150), D(14), D(150), D(34));
             btnAdd.SetBounds(D(14), D(14), D(104), D(34));
@@ -339,7 +339,7 @@ namespace RDCM
             chkRestart.SetBounds(p, D(50), fw, D(26));
             oPathL.SetBounds(p, D(86), fw, D(20));
             btnBrowse.SetBounds(p, D(108), D(100), D(38));
-            inPath.SetBounds(p + D(110), D(108), (fw - D(110)), D(38));
+            inPath.SetBounds(p + D(110), D(108), fw - D(110), D(38));
             btnHelperRemove.SetBounds(p, D(166), D(110), D(36));
             btnHelperInstall.SetBounds(p + D(118), D(166), D(190), D(36));
             lblHelper.SetBounds(p + D(318), D(162), fw - D(318), D(46));
@@ -701,15 +701,14 @@ namespace RDCM
 
         private void DoApply(Provider p, ServerConfig cfg)
         {
-            // Form values are copied to locals here because controls must not be read from the
-            // worker thread.
             if (busy) return;
             busy = true;
             UpdateButtons();
             Cursor = Cursors.AppStarting;
             SetStatus("در حال اعمال کانفیگ...", null);
 
-            // An empty path box is passed as null.
+            // Form values are copied to locals here because controls must not be read from the
+            // worker thread. An empty path box is passed as null.
             string exe = inPath.Text.Length == 0 ? null : inPath.Text;
             bool restart = chkRestart.Checked;
             string name = p.Name, cfgString = p.ConfigString;
